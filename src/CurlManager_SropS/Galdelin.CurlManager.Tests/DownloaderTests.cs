@@ -1,10 +1,12 @@
 namespace Galdelin.CurlManager.Tests
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
+    using System.Text;
     using System.Threading;
     using Xunit;
 
@@ -42,11 +44,13 @@ namespace Galdelin.CurlManager.Tests
         }
 
         [Theory]
-        [InlineData(1000)]
-        [InlineData(500 * 1024)]
-        [InlineData(12 * 1024 * 1024)]
-        public void DownloadsUrlToDestinationReportingProgress(int size)
+        [InlineData(1000, "")]
+        [InlineData(500 * 1024, "")]
+        [InlineData(12 * 1024 * 1024, "")]
+        [InlineData(12 * 1024 * 1024, "de-DE")]
+        public void DownloadsUrlToDestinationReportingProgress(int size, string culture)
         {
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
             string source = WriteSource(size);
             string destination = source + ".out";
             Downloader downloader = new Downloader { Url = new Uri(source).AbsoluteUri, Destination = destination, PathToCurl = "curl" };
@@ -54,8 +58,34 @@ namespace Galdelin.CurlManager.Tests
             downloader.DownloadProgress += (sender, progress) => last = progress;
             Download(downloader);
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(destination));
-            Assert.Equal(new[] { 100, size, size }, new[] { last.PercentCompleted, last.TotalSize, last.Downloaded });
-            Assert.Equal(new[] { 100, size, size }, new[] { downloader.TotalPercent, downloader.TotalSize, downloader.TotalDownloaded });
+            Assert.Equal(new long[] { 100, size, size }, new long[] { last.PercentCompleted, last.TotalSize, last.Downloaded });
+            Assert.Equal(new long[] { 100, size, size }, new long[] { downloader.TotalPercent, downloader.TotalSize, downloader.TotalDownloaded });
+        }
+
+        [Theory]
+        [InlineData(3L << 30)]
+        [InlineData(20L << 30)]
+        public void ReportsSizesOfTwoGigabytesAndMore(long size)
+        {
+            using (Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                listener.Listen(1);
+                Downloader downloader = new Downloader { Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndPoint).Port + "/remote.bin", Destination = Path.Combine(folder, "remote.bin"), PathToCurl = "curl" };
+                ManualResetEventSlim reported = new ManualResetEventSlim();
+                downloader.DownloadProgress += (sender, progress) => { if (progress.TotalSize > 0) reported.Set(); };
+                ManualResetEventSlim completed = Completion(downloader);
+                downloader.StartDownload();
+                using (Socket client = listener.Accept())
+                {
+                    client.Receive(new byte[4096]);
+                    client.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + size + "\r\n\r\n"));
+                    Assert.True(reported.Wait(Timeout));
+                    Assert.Equal(size, downloader.TotalSize);
+                    downloader.StopDownloading();
+                    Assert.True(completed.Wait(Timeout));
+                }
+            }
         }
 
         [Fact]

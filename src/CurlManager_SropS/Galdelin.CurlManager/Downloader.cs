@@ -3,6 +3,7 @@ namespace Galdelin.CurlManager
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using System.Globalization;
     using System.Linq;
     using System.Text;
     using System.Threading;
@@ -17,7 +18,8 @@ namespace Galdelin.CurlManager
         public event EventHandler DownloadCompleted;
         #endregion
         #region Fields
-        private int _totalPercent, _totalDownloaded, _lastSpeed, _totalSize;
+        private int _totalPercent;
+        private long _totalDownloaded, _lastSpeed, _totalSize;
         private string _timeLeft;
         Process proc;
         #endregion
@@ -30,9 +32,9 @@ namespace Galdelin.CurlManager
         public bool Resume { get; set; }
         public long Offset { get; set; }
         public int TotalPercent { get { return _totalPercent; } }
-        public int TotalDownloaded { get { return _totalDownloaded; } }
-        public int Speed { get { return _lastSpeed; } }
-        public int TotalSize { get { return _totalSize; } }
+        public long TotalDownloaded { get { return _totalDownloaded; } }
+        public long Speed { get { return _lastSpeed; } }
+        public long TotalSize { get { return _totalSize; } }
         public string TimeLeft { get { return _timeLeft; } }
         public string PathToCurl { get; set; }
         #endregion
@@ -178,16 +180,18 @@ namespace Galdelin.CurlManager
                 }
         }
 
-        private int ConvertToBytes(string amount)
+        private long ConvertToBytes(string amount)
         {
             switch (amount[amount.Length - 1])
             {
+                case 'G':
+                    return (long)(Convert.ToDouble(amount.Substring(0, amount.Length - 1), CultureInfo.InvariantCulture) * 1024 * 1024 * 1024);
                 case 'M':
-                    return (int)(Convert.ToDouble(amount.Substring(0, amount.Length - 1)) * 1024 * 1024);
+                    return (long)(Convert.ToDouble(amount.Substring(0, amount.Length - 1), CultureInfo.InvariantCulture) * 1024 * 1024);
                 case 'k':
-                    return (int)(Convert.ToDouble(amount.Substring(0, amount.Length - 1)) * 1024);
+                    return (long)(Convert.ToDouble(amount.Substring(0, amount.Length - 1), CultureInfo.InvariantCulture) * 1024);
                 default:
-                    return (int)Convert.ToDouble(amount);
+                    return (long)Convert.ToDouble(amount, CultureInfo.InvariantCulture);
             }
         }
 
@@ -200,11 +204,11 @@ namespace Galdelin.CurlManager
     }
     public class Progress : EventArgs
     {
-        public int Downloaded { get; set; }
+        public long Downloaded { get; set; }
         public int PercentCompleted { get; set; }
-        public int TotalSize { get; set; }
+        public long TotalSize { get; set; }
         public string TimeLeft { get; set; }
-        public int CurrentSpeed { get; set; }
+        public long CurrentSpeed { get; set; }
         public override string ToString()
         {
             return "Total Bytes: " + TotalSize + " Downloaded: " + Downloaded + " Percent: " + PercentCompleted + " Speed: " + CurrentSpeed + " Time Left: " + TimeLeft; 
